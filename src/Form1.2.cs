@@ -24,7 +24,6 @@ using PriteRa.DataStatistic;
 
 using System.Data.OleDb;
 
-using WindowsFormsApplication2;
 using _DatabaseEx;
 namespace EnergyTest
 {

@@ -20,7 +20,6 @@ using System.Windows.Forms;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using MyDatabaseEx;
 
 
 
