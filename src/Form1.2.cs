@@ -462,6 +462,7 @@ namespace EnergyTest
                                 // statements, then clears the training flag.
                                 this.dataBaseEx_Mod.RefreshDataBySql();
                                 this.dataBaseEx_Mod.RefreshDataBinding();
+                                InitModels();
                                 m_bRecvingTrain = false;
                                 #endregion
                             }
@@ -531,7 +532,6 @@ namespace EnergyTest
                     Thread.Sleep(20);
                     EnergyData data = (EnergyData)m_TestData.Dequeue();
                     #region 昨日范围(查标)
-                    double[] realData = data.RealData;
                     int findModel = -1;
                     // Finds the row in m_models whose first column equals the template number. The
                     // same index is then used in Limits.Models and Corrections.Models, so those
@@ -567,6 +567,7 @@ namespace EnergyTest
                             Cor.Add(double.TryParse(m_cm.Rows[1][i].ToString(), out val) && double.TryParse(m_cm.Rows[0][i].ToString(), out v) ? val - v : 0);
                         }
                     data.SetCorrection(Cor.ToArray());
+                    double[] realData = data.RealData;
                     #endregion
                     // Live data reaches chartData only when the user is not picking chart data
                     // from the grids.
@@ -637,6 +638,10 @@ namespace EnergyTest
                     _actUpdateChart = delegate
                     {
                         this.seriseData.Values.Clear();
+                        // Energy-range view: template energies as the band, readings as points.
+                        if (index == 0) { listTag.Clear(); listV.Clear(); dMin = 100 - o_low; dMax = 100 + o_high; }
+                        listTag.Add(v); listV.Add(YValues[index]);
+                        UpdateMaxMin(); AddData(modelID);
 
                         // The in-range test uses the two tool-label values directly as the lower
                         // and upper percent bounds, with no division by 100 as in the sample

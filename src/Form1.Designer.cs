@@ -464,6 +464,8 @@ namespace EnergyTest
             this.dataGridView_Modle.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.dataGridView_Modle.DataSource = this.bindingSource_Model;
             this.dataGridView_Modle.RowStateChanged += new DataGridViewRowStateChangedEventHandler(this.dataGridView_Modle_RowStateChanged);
+            // Mono's grid raises no RowStateChanged when a row gets selected: the selection raises it.
+            this.dataGridView_Modle.SelectionChanged += delegate { if (this.dataGridView_Modle.CurrentRow != null) this.dataGridView_Modle_RowStateChanged(this.dataGridView_Modle, new DataGridViewRowStateChangedEventArgs(this.dataGridView_Modle.CurrentRow, DataGridViewElementStates.Selected)); };
             this.dataGridView_Correction.Bounds = new Rectangle(635, 212, 625, 130);
             this.dataGridView_Correction.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.dataGridView_Correction.DataSource = this.bindingSource_Correction;

@@ -119,8 +119,8 @@ namespace EnergyTest
         /// Both limits are divided by 100 wherever they are used, so they act as percentages of the
         /// reference.
         /// </summary>
-        double dMin = 0.95;
-        double dMax = 1.05;
+        double dMin = 95;
+        double dMax = 105;
         public WorkModel CurWorkMode = WorkModel.监测模式;
         /// <summary>
         /// Read-only view of CurWorkMode; assigning the public field directly changes what this
@@ -176,8 +176,7 @@ namespace EnergyTest
                 if (chart1.Series[0].Points.Count > i)
                 {
                     // Each point is a range pair of lower and upper bound; with dMin 95 and dMax
-                    // 105, a reference of 200 gives 190 and 210, while the initial 0.95 and 1.05
-                    // would give 1.9 and 2.1.
+                    // 105, a reference of 200 gives 190 and 210.
                     chart1.Series[0].Points[i].YValues = new double[] { listTag[i] * dMin / 100, listTag[i] * dMax / 100 };
                 }
                 else
@@ -258,6 +257,35 @@ namespace EnergyTest
             dataBaseEx_Mod.ConnectDatabase();
             dataBaseEx_Mod.RefreshDataBySql();
             dataBaseEx_Mod.RefreshDataBinding();
+        }
+
+        //读取模板及其校正、限值表
+        public void InitModels()
+        {
+            // m_models is the Model table; for each of its rows Corrections.Models gets the
+            // template's TestEnergy and RealEnergy rows and Limits.Models its HighLimit and
+            // LowLimit rows, with empty cells where the database has none.
+            string[] names = { "TestEnergy", "RealEnergy", "HighLimit", "LowLimit" };
+            DataTable[] tbs = new DataTable[names.Length];
+            ma.ReadData(dataBaseEx_Mod.DatabasePath, dataBaseEx_Mod.SQL, out m_models);
+            m_models.TableName = "Model";
+            for (int t = 0; t < names.Length; t++) ma.ReadData(dataBaseEx_Mod.DatabasePath, "select * from " + names[t], out tbs[t]);
+            Corrections.Models.Clear();
+            Limits.Models.Clear();
+            foreach (DataRow model in m_models.Rows)
+            {
+                DataTable tbCorrection = CreatDataTable("Correction", Convert.ToInt32(model["焊点数量"]));
+                DataTable tbLimit = CreatDataTable("Limit", tbCorrection.Columns.Count);
+                for (int t = 0; t < names.Length; t++)
+                {
+                    DataTable tb = t < 2 ? tbCorrection : tbLimit;
+                    DataRow[] found = tbs[t].Select("模板号=" + model["模板号"]);
+                    tb.Rows.Add(tb.Columns.Cast<DataColumn>().Select(c => found.Length > 0 ? found[0][c.ColumnName] : DBNull.Value).ToArray());
+                }
+                Corrections.Models.Add(tbCorrection);
+                Limits.Models.Add(tbLimit);
+            }
+            bindingSource_Model.DataSource = m_models;
         }
 
         #region 模拟测试
@@ -415,6 +443,9 @@ namespace EnergyTest
                 // always show one template.
                 bindingSource_Correction.DataSource = Corrections.Models[e.Row.Index];
                 bindingSource_Limit.DataSource = Limits.Models[e.Row.Index];
+                // Mono's grids make a new table's columns only when their DataSource is set again.
+                dataGridView_Correction.DataSource = null; dataGridView_Correction.DataSource = bindingSource_Correction;
+                dataGridView_Limit.DataSource = null; dataGridView_Limit.DataSource = bindingSource_Limit;
             }
         }
 
@@ -644,6 +675,7 @@ namespace EnergyTest
             // InitData must follow the path and SQL settings above, because it connects and
             // queries with them.
             InitData();
+            InitModels();
 
             splitContainer_Main.Panel2Collapsed = true;
             // Connecting and the button9 action run as part of loading by calling their click
