@@ -108,8 +108,16 @@ namespace EnergyTest.Tests
             }
         }
 
-        public void Ui(Action a) { Form.Invoke(a); }
-        public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
+        public void Ui(Action a) { Ui<object>(() => { a(); return null; }); }
+
+        /// <summary>Runs f on the UI thread; a UI thread that does not answer fails the test.</summary>
+        public T Ui<T>(Func<T> f)
+        {
+            if (!Form.InvokeRequired) return f();
+            IAsyncResult r = Form.BeginInvoke(f);
+            Assert.True(r.AsyncWaitHandle.WaitOne(30000), "the UI thread does not answer");
+            return (T)Form.EndInvoke(r);
+        }
 
         /// <summary>A private field of Form1 (a control, a buffer, a flag).</summary>
         public T Get<T>(string field)
@@ -161,7 +169,7 @@ namespace EnergyTest.Tests
 
         public void Dispose()
         {
-            try { Ui(() => Form.Close()); } catch { }
+            try { Form.BeginInvoke(new Action(Form.Close)); } catch { }
             thread.Join(10000);
         }
     }
