@@ -176,10 +176,7 @@ namespace Device
                     // the program reads the NG count as byte4*16 + byte5
                     r[4] = (byte)(ng / 16);
                     r[5] = (byte)(ng % 16);
-                    r[6] = (byte)(production >> 24);
-                    r[7] = (byte)(production >> 16);
-                    r[8] = (byte)(production >> 8);
-                    r[9] = (byte)production;
+                    Put32(r, 6, production);
                     Send(r);
                     break;
                 case 0x0C:
@@ -278,11 +275,7 @@ namespace Device
                         byte[] payload = new byte[n * 4];
                         for (int i = 0; i < n; i++)
                         {
-                            int v = (int)Math.Round(double.Parse(w[i + 1], System.Globalization.CultureInfo.InvariantCulture) * pollingInterval);
-                            payload[i * 4] = (byte)(v >> 24);
-                            payload[i * 4 + 1] = (byte)(v >> 16);
-                            payload[i * 4 + 2] = (byte)(v >> 8);
-                            payload[i * 4 + 3] = (byte)v;
+                            Put32(payload, i * 4, (int)Math.Round(double.Parse(w[i + 1], System.Globalization.CultureInfo.InvariantCulture) * pollingInterval));
                         }
                         pendingWeld = payload;
                         running = true;
@@ -293,10 +286,7 @@ namespace Device
                         h[2] = 2;
                         h[3] = (byte)template;
                         h[4] = (byte)n;
-                        h[6] = (byte)(cycleTime >> 24);
-                        h[7] = (byte)(cycleTime >> 16);
-                        h[8] = (byte)(cycleTime >> 8);
-                        h[9] = (byte)cycleTime;
+                        Put32(h, 6, cycleTime);
                         Send(h);
                     }
                     break;
@@ -317,10 +307,7 @@ namespace Device
                         h[3] = (byte)template;
                         h[4] = (byte)(n >> 8);
                         h[5] = (byte)n;
-                        h[6] = (byte)(a >> 24);
-                        h[7] = (byte)(a >> 16);
-                        h[8] = (byte)(a >> 8);
-                        h[9] = (byte)a;
+                        Put32(h, 6, a);
                         Send(h);
                     }
                     break;
@@ -357,6 +344,15 @@ namespace Device
         static string ModeName(int m)
         {
             return m == 0 ? "监测" : m == 1 ? "示教" : m == 2 ? "不监测" : "示波器";
+        }
+
+        /// <summary>Writes v at b[at..at+3], most significant byte first, as the program reads it.</summary>
+        static void Put32(byte[] b, int at, int v)
+        {
+            b[at] = (byte)(v >> 24);
+            b[at + 1] = (byte)(v >> 16);
+            b[at + 2] = (byte)(v >> 8);
+            b[at + 3] = (byte)v;
         }
 
         static string Hex(byte[] b, int n)

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using Xunit;
@@ -17,11 +16,11 @@ namespace EnergyTest.Tests
             {
                 Chart chart1 = host.Get<Chart>("chart1");
                 SplitContainer split = host.Get<SplitContainer>("splitContainer_Main");
-                host.Ui(() => Raise(chart1, "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, 10, 10, 0)));
+                host.Ui(() => FormHost.Raise(chart1, "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, 10, 10, 0)));
                 Assert.True(host.Ui(() => split.Panel2Collapsed));
-                host.Ui(() => Raise(chart1, "OnDoubleClick", System.EventArgs.Empty));
+                host.Ui(() => FormHost.Raise(chart1, "OnDoubleClick", System.EventArgs.Empty));
                 Assert.False(host.Ui(() => split.Panel2Collapsed));
-                host.Ui(() => Raise(chart1, "OnDoubleClick", System.EventArgs.Empty));
+                host.Ui(() => FormHost.Raise(chart1, "OnDoubleClick", System.EventArgs.Empty));
                 Assert.True(host.Ui(() => split.Panel2Collapsed));
             }
         }
@@ -66,11 +65,6 @@ namespace EnergyTest.Tests
                 Assert.Equal(82.4, pts[9].YValues[0], 6);
                 Assert.True(host.Ui(() => Coloured(chart2)) > 50);
             }
-        }
-
-        static void Raise(Control c, string method, object args)
-        {
-            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new[] { args });
         }
 
         /// <summary>How many pixels of the chart as drawn are neither grey nor white (the series' lines).</summary>

@@ -24,7 +24,7 @@ namespace EnergyTest.Tests
                     using (Graphics g = Graphics.FromImage(bmp))
                     {
                         g.Clear(Color.Black);
-                        Raise(tabs, "OnDrawItem", new DrawItemEventArgs(g, tabs.Font, new Rectangle(10, 10, 100, 30), i,
+                        FormHost.Raise(tabs, "OnDrawItem", new DrawItemEventArgs(g, tabs.Font, new Rectangle(10, 10, 100, 30), i,
                             DrawItemState.None, Color.Black, Color.Yellow));
                         return new[] { bmp.GetPixel(50, 25).ToArgb(), bmp.GetPixel(5, 5).ToArgb() };
                     }
@@ -94,11 +94,6 @@ namespace EnergyTest.Tests
                 host.Click("button17");
                 Assert.Equal(Color.White, host.Ui(() => host.Get<Button>("button5").BackColor));
             }
-        }
-
-        static void Raise(Control c, string method, EventArgs e)
-        {
-            c.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
         }
     }
 }

@@ -139,8 +139,13 @@ namespace EnergyTest.Tests
         public void Click(string control)
         {
             Control c = Get<Control>(control);
-            MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
-            Ui(() => onClick.Invoke(c, new object[] { EventArgs.Empty }));
+            Ui(() => Raise(c, "OnClick", EventArgs.Empty));
+        }
+
+        /// <summary>Raises a control's event through its protected On… method, so the wired handlers run.</summary>
+        public static void Raise(Control c, string method, EventArgs e)
+        {
+            c.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
         }
 
         /// <summary>Polls cond on the UI thread until it holds or the time is up.</summary>

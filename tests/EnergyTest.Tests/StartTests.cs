@@ -90,8 +90,7 @@ namespace EnergyTest.Tests
         static string Typed(TextBox box, char c)
         {
             KeyPressEventArgs e = new KeyPressEventArgs(c);
-            typeof(Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(box, new object[] { e });
+            FormHost.Raise(box, "OnKeyPress", e);
             return e.Handled ? "" : c.ToString();
         }
     }
