@@ -299,10 +299,11 @@ namespace EnergyTest
         private void button5_Click_1(object sender, EventArgs e)
         {
             // _bFlag true means the idle state: a press switches to the running look (暂停 image,
-            // green) and clears the flag. This handler never enables timer3. It only disables it
-            // when returning to the idle state.
+            // green), clears the flag and enables timer3. It disables timer3 when returning to the
+            // idle state.
             if (_bFlag)
             {
+                timer3.Enabled = true;
                 button5.BackgroundImage = EnergyTest.Properties.Resources.暂停;
                 button5.BackColor = Color.LimeGreen;
                 _bFlag = false;

@@ -161,6 +161,12 @@ namespace EnergyTest.Tests
                 h.Click("button5");
                 Assert.Equal(Color.White, h.Ui(() => h.Get<Button>("button5").BackColor));
                 Assert.False(h.Ui(() => h.Get<Timer>("timer3").Enabled));
+                // polling stops while idle and resumes with the next start
+                System.Threading.Thread.Sleep(200);
+                d.Clear();
+                Assert.Null(d.Next(0x07, 1500));
+                h.Click("button5");
+                Assert.NotNull(d.Next(0x07));
             });
         }
 
