@@ -305,6 +305,7 @@ namespace EnergyTest
                 if (!m_tableTest.Columns.Contains("模板号")) m_tableTest.Columns.Add(new DataColumn("模板号"));
                 if (!m_tableTest.Columns.Contains("焊点数量")) m_tableTest.Columns.Add(new DataColumn("焊点数量"));
                 bindingSource_EnergyData.DataSource = m_tableTest;
+                dataGridView_EnergyData.DataSource = null; dataGridView_EnergyData.DataSource = bindingSource_EnergyData;
             }
         }
 

@@ -188,7 +188,9 @@ namespace EnergyTest.Tests
                 for (int i = 0; i < 3; i++) host.Click("button_Listen");
                 DataTable test = host.Get<DataTable>("m_tableTest");
                 Assert.Same(test, host.Ui(() => host.Get<BindingSource>("bindingSource_EnergyData").DataSource));
-                Assert.Equal("时间|模板号|焊点数量", string.Join("|", test.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
+                DataGridView grid = host.Get<DataGridView>("dataGridView_EnergyData");
+                Assert.Equal("时间|模板号|焊点数量", host.Ui(() => string.Join("|", grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText))));
+                Assert.True(host.Ui(() => grid.AllowUserToAddRows && grid.Rows.Count == 1));
                 host.Ui(() => test.Rows.Add("10:00", "1", "2"));
                 host.Click("button_Clear");
                 Assert.Equal(3, host.Ui(() => test.Columns.Count - test.Rows.Count));
