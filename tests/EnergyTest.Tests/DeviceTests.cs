@@ -177,7 +177,7 @@ namespace EnergyTest.Tests
             {
                 foreach (double e in new double[] { 100, 110 })
                 {
-                    Weld(d, 0x10, e, 200.5);
+                    d.Weld(0x10, 2, e, 200.5);
                     Assert.True(h.WaitFor(() => Template(h.Get<DataBaseEx>("dataBaseEx_Mod").Data, e, 200.5).Length == 1));
                     Assert.Equal(e.ToString(), FormHost.Ini("模板2", "焊点能量[1]"));
                 }
@@ -192,7 +192,7 @@ namespace EnergyTest.Tests
             Run((d, h) =>
             {
                 // template 2 trained as 100 and 200; its correction for point 1 is 104 - 100
-                Weld(d, 0x10, 100, 200);
+                d.Weld(0x10, 2, 100, 200);
                 DataTable models = null;
                 Assert.True(h.WaitFor(() => Template(models = h.Get<DataTable>("m_models"), 100, 200).Length == 1));
                 h.Ui(() =>
@@ -206,7 +206,7 @@ namespace EnergyTest.Tests
                 h.Click("button5");
                 DataBaseEx data = h.Get<DataBaseEx>("dataBaseEx_Data"), alarm = h.Get<DataBaseEx>("dataBaseEx_Alarm");
                 int n = h.Ui(() => data.Data.Rows.Count), m = h.Ui(() => alarm.Data.Rows.Count);
-                Weld(d, 0x11, 102, 230);
+                d.Weld(0x11, 2, 102, 230);
                 Assert.True(h.WaitFor(() => data.Data.Rows.Count == n + 1 && alarm.Data.Rows.Count == m + 1));
                 // 230 against 200 is 15 % out of the 5 % band
                 Assert.Equal(new object[] { 230.0, 15.0 }, h.Ui(() => new[] { data.Data.Rows[0]["焊点能量2"], data.Data.Rows[0]["能量波动2"] }));
@@ -273,14 +273,6 @@ namespace EnergyTest.Tests
                 MyConfig.WritePrivateProfileString("功率节点", "节点功率读数[3]", "50", FormHost.IniPath);
                 MyConfig.WritePrivateProfileString("校正系数", "系数[3]", "1.25", FormHost.IniPath);
             });
-        }
-
-        /// <summary>A weld of template 2: header, the program's request, each energy × 100 (polling interval) as big-endian int32.</summary>
-        static void Weld(FakeDevice d, byte cmd, params double[] energies)
-        {
-            d.Send(F(cmd, 2, 2, energies.Length, 0, 0, 0, 3, 0xE8));
-            Assert.NotNull(d.Next(cmd));
-            d.Send(energies.SelectMany(e => BitConverter.GetBytes((int)(e * 100)).Reverse()).ToArray());
         }
 
         static DataRow[] Template(DataTable t, double e1, double e2)

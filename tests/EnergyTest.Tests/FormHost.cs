@@ -229,6 +229,14 @@ namespace EnergyTest.Tests
             Thread.Sleep(150);
         }
 
+        /// <summary>A weld: the header for the template and, on the program's request, each energy × 100 (polling interval) as big-endian int32.</summary>
+        public void Weld(byte cmd, int template, params double[] energies)
+        {
+            Send(Frame(cmd, 2, template, energies.Length, 0, 0, 0, 3, 0xE8));
+            Xunit.Assert.NotNull(Next(cmd));
+            Send(energies.SelectMany(e => BitConverter.GetBytes((int)(e * 100)).Reverse()).ToArray());
+        }
+
         /// <summary>Forgets the frames received so far.</summary>
         public void Clear()
         {

@@ -135,7 +135,7 @@ namespace EnergyTest.Tests
             using (FakeDevice device = new FakeDevice())
             using (FormHost host = FormHost.Start(device.Port))
             {
-                Weld(device, 0x10, 4, 100, 200);
+                device.Weld(0x10, 4, 100, 200);
                 Assert.True(host.WaitFor(() => host.Form.Limits.Models.Count == 1));
                 Select(host);
                 Assert.Equal(2, host.Ui(() => host.Get<DataGridView>("dataGridView_Correction").Columns.Count));
@@ -168,7 +168,7 @@ namespace EnergyTest.Tests
 
                 // the next reading gets the template's correction: 100 + (110 - 100)
                 host.Click("button5");
-                Weld(device, 0x11, 4, 100, 205);
+                device.Weld(0x11, 4, 100, 205);
                 Chart chart1 = host.Get<Chart>("chart1");
                 Assert.True(host.WaitFor(() => chart1.Series[1].Points.Count == 2));
                 Assert.Equal(110, host.Ui(() => chart1.Series[1].Points[0].YValues[0]));
@@ -237,14 +237,6 @@ namespace EnergyTest.Tests
         static void Fill(DataTable t, params string[] v)
         {
             for (int i = 0; i < v.Length; i++) t.Rows[i / t.Columns.Count][i % t.Columns.Count] = v[i];
-        }
-
-        // a header for the template and, on the program's request, the energies × 100
-        static void Weld(FakeDevice d, byte cmd, int template, params double[] energies)
-        {
-            d.Send(FakeDevice.Frame(cmd, 2, template, energies.Length, 0, 0, 0, 3, 0xE8));
-            Assert.NotNull(d.Next(cmd));
-            d.Send(energies.SelectMany(e => BitConverter.GetBytes((int)(e * 100)).Reverse()).ToArray());
         }
     }
 }
