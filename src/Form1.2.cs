@@ -48,7 +48,8 @@ namespace EnergyTest
                 {
                     // Status reply. Byte 3 equal to 1 means a check is running. isEnd is set, and
                     // the OK/NG picture switches to image 2 unless _bFlag is set. Any other byte 3
-                    // shows the finished text. This test stands apart from the chain below.
+                    // shows the finished text. This test opens the else-if chain below, so a status
+                    // reply never reaches the payload branches.
                     if (m_RecvCmd[0] == 0x55 & m_RecvCmd[1] == 0x07)
                     {
                         if (m_RecvCmd[3] == 0x01)
@@ -65,7 +66,7 @@ namespace EnergyTest
                     }
 
                     // Reply 0x00 resets the OK/NG picture to its initial image.
-                    if (m_RecvCmd[0] == 0x55 & m_RecvCmd[1] == 0x00)
+                    else if (m_RecvCmd[0] == 0x55 & m_RecvCmd[1] == 0x00)
                     {
                         //清除报警
                         pictureBox_OKNG.BackgroundImage = pictureBox_OKNG.InitialImage;
@@ -258,8 +259,9 @@ namespace EnergyTest
                         if (m_RecvCmd[0] == 0x55 & m_RecvCmd[1] == 0x0a)
                         {
                             // Production reply. Capacity is the big-endian 32-bit total from bytes
-                            // 6 to 9, and Yield is subtracted from it to get the pass rate.
-                            Yield = m_RecvCmd[4] * 16 + m_RecvCmd[5];
+                            // 6 to 9. Yield, the big-endian 16-bit count in bytes 4 and 5, is
+                            // subtracted from it to get the pass rate.
+                            Yield = m_RecvCmd[4] * 256 + m_RecvCmd[5];
                             Capacity = (m_RecvCmd[6] << 24) + (m_RecvCmd[7] << 16) + (m_RecvCmd[8] << 8) + m_RecvCmd[9];
                             this.textBox_ProductionCnt.Text = Capacity.ToString();
 
@@ -326,7 +328,7 @@ namespace EnergyTest
                                 // Queues the reading for backgroundWorker_Data_DoWork, then polls
                                 // every millisecond until finish is true. finish is cleared right
                                 // after and set to true again once this packet's rows are queued
-                                // below.
+                                // below, or by the catch at the end when handling the packet throws.
                                 m_TestData.Enqueue(data);
                                 while (true)
                                 {
@@ -471,8 +473,10 @@ namespace EnergyTest
             }
             catch
             {
-                // Any exception while handling a frame ends here. The raw text in str is logged as
+                // Any exception while handling a frame ends here. finish is set again so that the
+                // next sample packet does not wait for this one. The raw text in str is logged as
                 // a bad packet.
+                finish = true;
                 AddMessage("异常数据包" + str, Color.Red);
             }
         }
@@ -643,10 +647,10 @@ namespace EnergyTest
                         listTag.Add(v); listV.Add(YValues[index]);
                         UpdateMaxMin(); AddData(modelID);
 
-                        // The in-range test uses the two tool-label values directly as the lower
-                        // and upper percent bounds, with no division by 100 as in the sample
-                        // branch.
-                        if ((power >= o_low) && (power <= o_high))
+                        // The in-range test uses the two tool-label values directly as percent
+                        // bounds below and above the template, with no division by 100 as in the
+                        // sample branch.
+                        if ((power >= -o_low) && (power <= o_high))
                         {
                             this.seriseData.Color = Color.Transparent;
                             this.seriseData.Add(power);

@@ -894,18 +894,18 @@ namespace EnergyTest
             MyConfig.WritePrivateProfileString("校正系数", "系数[10]", textBox_100C.Text, MyConfig.IniFilePath);
 
             int[] m_iPICD = new int[10];
-            // Power readings must be whole numbers, because these conversions sit outside any try
-            // block. Each reading is scaled by 16: 50 becomes 800 (0x0320).
-            m_iPICD[0] = 16 * Convert.ToInt32(textBox_10P.Text);
-            m_iPICD[1] = 16 * Convert.ToInt32(textBox_20P.Text);
-            m_iPICD[2] = 16 * Convert.ToInt32(textBox_30P.Text);
-            m_iPICD[3] = 16 * Convert.ToInt32(textBox_40P.Text);
-            m_iPICD[4] = 16 * Convert.ToInt32(textBox_50P.Text);
-            m_iPICD[5] = 16 * Convert.ToInt32(textBox_60P.Text);
-            m_iPICD[6] = 16 * Convert.ToInt32(textBox_70P.Text);
-            m_iPICD[7] = 16 * Convert.ToInt32(textBox_80P.Text);
-            m_iPICD[8] = 16 * Convert.ToInt32(textBox_90P.Text);
-            m_iPICD[9] = 16 * Convert.ToInt32(textBox_100P.Text);
+            // Each power reading is scaled by 16 and the fraction is cut off, as the calibration
+            // calculation takes decimals: 50 becomes 800 (0x0320), and 50.5 becomes 808.
+            m_iPICD[0] = (int)(16 * Convert.ToDouble(textBox_10P.Text));
+            m_iPICD[1] = (int)(16 * Convert.ToDouble(textBox_20P.Text));
+            m_iPICD[2] = (int)(16 * Convert.ToDouble(textBox_30P.Text));
+            m_iPICD[3] = (int)(16 * Convert.ToDouble(textBox_40P.Text));
+            m_iPICD[4] = (int)(16 * Convert.ToDouble(textBox_50P.Text));
+            m_iPICD[5] = (int)(16 * Convert.ToDouble(textBox_60P.Text));
+            m_iPICD[6] = (int)(16 * Convert.ToDouble(textBox_70P.Text));
+            m_iPICD[7] = (int)(16 * Convert.ToDouble(textBox_80P.Text));
+            m_iPICD[8] = (int)(16 * Convert.ToDouble(textBox_90P.Text));
+            m_iPICD[9] = (int)(16 * Convert.ToDouble(textBox_100P.Text));
 
 
             int[] m_iPK = new int[10];

@@ -173,9 +173,9 @@ namespace Device
                     Send(r);
                     break;
                 case 0x0A:
-                    // the program reads the NG count as byte4*16 + byte5
-                    r[4] = (byte)(ng / 16);
-                    r[5] = (byte)(ng % 16);
+                    // NG count, big-endian 16-bit in bytes 4 and 5
+                    r[4] = (byte)(ng >> 8);
+                    r[5] = (byte)ng;
                     Put32(r, 6, production);
                     Send(r);
                     break;

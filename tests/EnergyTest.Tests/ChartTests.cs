@@ -30,16 +30,17 @@ namespace EnergyTest.Tests
         {
             using (FormHost host = FormHost.Start())
             {
-                // template 3 has two points; a third value has no template energy and ends the drawing
+                // template 3 has three points; a fourth value has no template energy and ends the drawing
                 MyConfig.WritePrivateProfileString("模板3", "焊点能量[1]", "100", FormHost.IniPath);
                 MyConfig.WritePrivateProfileString("模板3", "焊点能量[2]", "200", FormHost.IniPath);
+                MyConfig.WritePrivateProfileString("模板3", "焊点能量[3]", "100", FormHost.IniPath);
                 Chart chart1 = host.Get<Chart>("chart1");
-                host.Form.DisplayChart(3, new double[] { 105, 180, 300 });
+                host.Form.DisplayChart(3, new double[] { 105, 180, 97, 300 });
                 Assert.True(host.WaitFor(() => chart1.Titles[0].Text == "模版3"));
                 DataPoint[] pts = host.Ui(() => chart1.Series[3].Points.ToArray());
-                Assert.Equal(new double[] { 5, -10 }, pts.Select(p => p.YValues[0]));
-                // in band means 下阈值 <= deviation <= 上阈值 (5 and 5 as the labels show them): 5 gets no marker, -10 a green one
-                Assert.Equal(new[] { Color.Transparent, Color.LimeGreen }, pts.Select(p => p.Color));
+                Assert.Equal(new double[] { 5, -10, -3 }, pts.Select(p => p.YValues[0]));
+                // in band means -下阈值 <= deviation <= 上阈值 (5 and 5 as the labels show them): 5 and -3 get no marker, -10 a green one
+                Assert.Equal(new[] { Color.Transparent, Color.LimeGreen, Color.Transparent }, pts.Select(p => p.Color));
             }
         }
 

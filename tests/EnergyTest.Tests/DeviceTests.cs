@@ -146,10 +146,10 @@ namespace EnergyTest.Tests
                 Shows(h, "textBox_State", "检测中");
                 d.Send(F(0x07, 0, 0));
                 Shows(h, "textBox_State", "检测完成");
-                // NG = byte4*16 + byte5 = 18, production 0x0190 = 400: (400-18)/400
+                // NG 0x0102 = 258, production 0x0190 = 400: (400-258)/400
                 d.Send(F(0x0A, 0, 0, 1, 2, 0, 0, 0x01, 0x90));
                 Shows(h, "textBox_ProductionCnt", "400");
-                Assert.Equal("95.5", T(h, "textBox_Yield"));
+                Assert.Equal("35.5", T(h, "textBox_Yield"));
 
                 byte[] header = F(0x12, 1, 0, 0, 20, 0, 0, 0, 100);
                 d.Send(header);
@@ -222,6 +222,19 @@ namespace EnergyTest.Tests
                 Assert.True(h.Ui(() => chart1.Series[0].Enabled && chart1.Series[1].Enabled && !chart1.Series[3].Enabled));
                 Shows(h, "label_Capacity", "100");
                 Assert.Equal("95%", T(h, "label_Yield"));
+
+                // a packet that fails on a bad template value does not hold up the next one
+                MyConfig.WritePrivateProfileString("模板2", "焊点能量[2]", "x", FormHost.IniPath);
+                d.Weld(0x11, 2, 90, 150);
+                Assert.True(h.WaitFor(() => T(h, "richTextBox_Recv").Contains("异常数据包")));
+                MyConfig.WritePrivateProfileString("模板2", "焊点能量[2]", "200", FormHost.IniPath);
+                // and a status reply between the request and the payload is no reading
+                d.Send(F(0x11, 2, 2, 2, 0, 0, 0, 3, 0xE8));
+                Assert.NotNull(d.Next(0x11));
+                d.Send(F(0x07, 0, 1));
+                d.Send(new byte[] { 0, 0, 0x27, 0x74, 0, 0, 0x50, 0x14 });
+                Assert.True(h.WaitFor(() => data.Data.Rows.Count == n + 2 && data.Data.Rows[0]["焊点能量1"].Equals(101.0)));
+                Assert.Equal(new object[] { 205.0, 2.5 }, h.Ui(() => new[] { data.Data.Rows[0]["焊点能量2"], data.Data.Rows[0]["能量波动2"] }));
             });
         }
 
@@ -265,12 +278,14 @@ namespace EnergyTest.Tests
                 {
                     byte[] f = d.Next(0x0F);
                     Assert.Equal(row, f[3]);
-                    // power × 16, coefficient × 1024: 50 → 03 20, 1.25 → 05 00
+                    // power × 16, coefficient × 1024: 50 → 03 20, 1.25 → 05 00, 60.5 → 03 C8
                     if (row == 3) Assert.Equal(new byte[] { 3, 0x20, 5, 0 }, Four(f, 4));
+                    if (row == 4) Assert.Equal(new byte[] { 3, 0xC8, 4, 0 }, Four(f, 4));
                 }
             }, () =>
             {
                 MyConfig.WritePrivateProfileString("功率节点", "节点功率读数[3]", "50", FormHost.IniPath);
+                MyConfig.WritePrivateProfileString("功率节点", "节点功率读数[4]", "60.5", FormHost.IniPath);
                 MyConfig.WritePrivateProfileString("校正系数", "系数[3]", "1.25", FormHost.IniPath);
             });
         }
