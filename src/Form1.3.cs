@@ -194,13 +194,13 @@ namespace EnergyTest
         }
 
         /// <summary>
-        /// Rejects every key by default, then lets through codes 47 to 58 (a range that holds the
-        /// digits 0 to 9), backspace (8), and a dot that keeps the text a valid float.
+        /// Rejects every key by default, then lets through codes 48 to 57 (the digits 0 to 9),
+        /// backspace (8), and a dot that keeps the text a valid float.
         /// </summary>
         private void textBox_High_KeyPress(object sender, KeyPressEventArgs e)
         {
             e.Handled = true;
-            if ((e.KeyChar >= System.Convert.ToChar(47) && e.KeyChar <= System.Convert.ToChar(58)) || e.KeyChar == System.Convert.ToChar(8))
+            if ((e.KeyChar >= System.Convert.ToChar(48) && e.KeyChar <= System.Convert.ToChar(57)) || e.KeyChar == System.Convert.ToChar(8))
             {
                 e.Handled = false;
             }
@@ -229,7 +229,7 @@ namespace EnergyTest
         private void textBox_Low_KeyPress(object sender, KeyPressEventArgs e)
         {
             e.Handled = true;
-            if ((e.KeyChar >= System.Convert.ToChar(47) && e.KeyChar <= System.Convert.ToChar(58)) || e.KeyChar == System.Convert.ToChar(8))
+            if ((e.KeyChar >= System.Convert.ToChar(48) && e.KeyChar <= System.Convert.ToChar(57)) || e.KeyChar == System.Convert.ToChar(8))
             {
                 e.Handled = false;
             }
@@ -666,8 +666,8 @@ namespace EnergyTest
                         CurWorkMode = WorkModel.示教模式;
                         label_WorkMode.Text = "示教模式";
                         // 显示曲线
-                        chart1.ChartAreas[0].Visible = false;
-                        chart1.ChartAreas[1].Visible = true;
+                        chart1.ChartAreas[1].Visible = false;
+                        chart1.ChartAreas[0].Visible = true;
                     }
                 }
                 catch
@@ -678,19 +678,19 @@ namespace EnergyTest
             {
                 try
                 {
-                    // The 示教 to 不监测 step changes the mode even if the send fails, unlike the other
-                    // three steps.
                     dataBaseEx_Mod.ReadOnly = true;
                     InitMessageArray();
                     m_TxHexMessage[0] = 0x55;
                     m_TxHexMessage[1] = 0x01;
                     m_TxHexMessage[2] = 1;
-                    // Byte 5 is 0x10 when leaving 示教模式.
+                    // Byte 5 is 0x10 when leaving 示教模式. A failed send returns without changing the
+                    // mode.
                     m_TxHexMessage[5] = 0x10;
 
                     if (!SendHexData())
                     {
                         MessageBox.Show("发送失败", "错误");
+                        return;
                     }
                     CurWorkMode = WorkModel.不监测模式;
                     label_WorkMode.Text = "不监测模式";

@@ -94,6 +94,8 @@ namespace EnergyTest
             // The alarm row starts with an empty cell, then model, point count, time and name.
             // Each configured point adds two more cells.
             List<object> _errAlarm = new List<object>() { "", a.ModelID, temp.Count(), a.Time.ToLocalTime(), MasterName };
+            // One generator for the whole run, so replaced points do not repeat one another.
+            Random r = new Random();
 
             for (int i = 0; i < temp.Count(); i++)
             {
@@ -126,7 +128,6 @@ namespace EnergyTest
                     }
                     else
                     {
-                        Random r = new Random();
                         // The value is drawn in thousandths. For the band above this is Next(9700,
                         // 10500), which gives 9.700 up to 10.499 because the upper bound is
                         // exclusive.
