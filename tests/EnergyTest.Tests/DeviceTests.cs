@@ -229,10 +229,7 @@ namespace EnergyTest.Tests
                 Assert.True(h.WaitFor(() => T(h, "richTextBox_Recv").Contains("异常数据包")));
                 MyConfig.WritePrivateProfileString("模板2", "焊点能量[2]", "200", FormHost.IniPath);
                 // and a status reply between the request and the payload is no reading
-                d.Send(F(0x11, 2, 2, 2, 0, 0, 0, 3, 0xE8));
-                Assert.NotNull(d.Next(0x11));
-                d.Send(F(0x07, 0, 1));
-                d.Send(new byte[] { 0, 0, 0x27, 0x74, 0, 0, 0x50, 0x14 });
+                d.Weld(0x11, 2, F(0x07, 0, 1), 101, 205);
                 Assert.True(h.WaitFor(() => data.Data.Rows.Count == n + 2 && data.Data.Rows[0]["焊点能量1"].Equals(101.0)));
                 Assert.Equal(new object[] { 205.0, 2.5 }, h.Ui(() => new[] { data.Data.Rows[0]["焊点能量2"], data.Data.Rows[0]["能量波动2"] }));
             });

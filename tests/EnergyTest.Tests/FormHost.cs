@@ -230,10 +230,14 @@ namespace EnergyTest.Tests
         }
 
         /// <summary>A weld: the header for the template and, on the program's request, each energy × 100 (polling interval) as big-endian int32.</summary>
-        public void Weld(byte cmd, int template, params double[] energies)
+        public void Weld(byte cmd, int template, params double[] energies) { Weld(cmd, template, null, energies); }
+
+        /// <summary>A weld with the given frame sent between the program's request and the energies.</summary>
+        public void Weld(byte cmd, int template, byte[] between, params double[] energies)
         {
             Send(Frame(cmd, 2, template, energies.Length, 0, 0, 0, 3, 0xE8));
             Xunit.Assert.NotNull(Next(cmd));
+            if (between != null) Send(between);
             Send(energies.SelectMany(e => BitConverter.GetBytes((int)(e * 100)).Reverse()).ToArray());
         }
 
