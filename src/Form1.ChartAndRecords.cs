@@ -99,41 +99,41 @@ namespace EnergyTest
 
             for (int i = 0; i < temp.Count(); i++)
             {
-                string par = "";
+                string strEnergy = "";
                 MyConfig.GetValue("模板" + a.ModelID.ToString(),
-                                 "焊点能量[" + (i + 1) + "]", out par);
+                                 "焊点能量[" + (i + 1) + "]", out strEnergy);
 
                 // A point with no configured energy is skipped. Its columns are then left out of
                 // both inserts and out of the alarm row.
-                if (par == "")
+                if (strEnergy == "")
                     continue;
                 // The label holds a percentage, so for example 5 becomes 0.05. The text is parsed
                 // on every pass.
-                double y1 = Convert.ToDouble(toolLabel_High.Text) / 100;//误差上限
-                double y2 = Convert.ToDouble(toolLabel_Low.Text) / 100;//误差下限
-                double cfg_v = Convert.ToDouble(par);
+                double high = Convert.ToDouble(toolLabel_High.Text) / 100;//误差上限
+                double low = Convert.ToDouble(toolLabel_Low.Text) / 100;//误差下限
+                double cfg_v = Convert.ToDouble(strEnergy);
                 // The deviation is scaled by K around the configured value. For example, a reading
-                // of 10.4 with cfg_v 10 and K 0.5 gives 10.2, and baoD is (10.2-10)/10*100 = 2.
+                // of 10.4 with cfg_v 10 and K 0.5 gives 10.2, and per is (10.2-10)/10*100 = 2.
                 temp[i] = Math.Round((temp[i] - cfg_v) * K + cfg_v, 3);
-                double baoD = Math.Round((temp[i] - cfg_v) / cfg_v * 100, 3);
+                double per = Math.Round((temp[i] - cfg_v) / cfg_v * 100, 3);
 
-                // With cfg_v 10, y1 0.05 and y2 0.03, the accepted band is 9.7 to 10.5 inclusive.
-                if (temp[i] > cfg_v + cfg_v * y1 || temp[i] < cfg_v - cfg_v * y2)
+                // With cfg_v 10, high 0.05 and low 0.03, the accepted band is 9.7 to 10.5 inclusive.
+                if (temp[i] > cfg_v + cfg_v * high || temp[i] < cfg_v - cfg_v * low)
                 {
                     if (Model == "0")
                     {
                         isErr = true;
                         cmdText_Error_Data += string.Format(",[焊点能量{0}],[能量波动{1}]", (i + 1).ToString(), (i + 1).ToString());
-                        _cmdStr_Error_Data += string.Format(",'{0:N3}','{1}'", temp[i].ToString(), baoD.ToString());
+                        _cmdStr_Error_Data += string.Format(",'{0:N3}','{1}'", temp[i].ToString(), per.ToString());
                     }
                     else
                     {
                         // The value is drawn in thousandths. For the band above this is Next(9700,
                         // 10500), which gives 9.700 up to 10.499 because the upper bound is
                         // exclusive.
-                        int kk = r.Next((int)((cfg_v - cfg_v * y2) * 1000), (int)((cfg_v + cfg_v * y1) * 1000));
-                        temp[i] = kk * 0.001;
-                        baoD = Math.Round((temp[i] - cfg_v) / cfg_v * 100, 3);
+                        int thousandths = r.Next((int)((cfg_v - cfg_v * low) * 1000), (int)((cfg_v + cfg_v * high) * 1000));
+                        temp[i] = thousandths * 0.001;
+                        per = Math.Round((temp[i] - cfg_v) / cfg_v * 100, 3);
                     }
 
                 }
@@ -143,9 +143,9 @@ namespace EnergyTest
                 // Every configured point goes into the Data row, whether or not it was in range,
                 // using the value after any replacement.
                 cmdText += string.Format(",[焊点能量{0}],[能量波动{1}]", (i + 1).ToString(), (i + 1).ToString());
-                _cmdStr_Data += string.Format(",'{0:N3}','{1}'", temp[i].ToString(), baoD.ToString());
+                _cmdStr_Data += string.Format(",'{0:N3}','{1}'", temp[i].ToString(), per.ToString());
 
-                _errAlarm.AddRange(new object[] { temp[i].ToString("f3"), baoD.ToString() });
+                _errAlarm.AddRange(new object[] { temp[i].ToString("f3"), per.ToString() });
 
 
             }

@@ -447,7 +447,7 @@ namespace EnergyTest
                 m_Rxlen = 0;
                 for (int i = 0; i < num; i++)
                     m_RecvCmd[i] = byts[i];
-                Analysize_Commessage();
+                AnalyzeComMessage();
             }
             else
             {
@@ -484,7 +484,7 @@ namespace EnergyTest
                         int dataCount = Math.Min(Math.Min(num, byts.Length), m_RecvData.Length);
                         for (int i = 0; i < dataCount; i++)
                             m_RecvData[i] = byts[i];
-                        Analysize_Commessage();
+                        AnalyzeComMessage();
 
                         return;
                     }

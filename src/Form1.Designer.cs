@@ -12,7 +12,7 @@ namespace EnergyTest
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.toolStripContainer_Maiin = new ToolStripContainer();
+            this.toolStripContainer_Main = new ToolStripContainer();
             this.splitContainer_Main = new SplitContainer();
             this.tabControl_Main = new TabControl();
             this.tabPage1 = new TabPage();
@@ -107,7 +107,7 @@ namespace EnergyTest
             this.dataBaseEx_Data = new _DatabaseEx.DataBaseEx();
             this.dataBaseEx_Alarm = new _DatabaseEx.DataBaseEx();
             this.dataBaseEx_Mod = new _DatabaseEx.DataBaseEx();
-            this.dataGridView_Modle = new DataGridView();
+            this.dataGridView_Model = new DataGridView();
             this.dataGridView_Correction = new DataGridView();
             this.dataGridView_Limit = new DataGridView();
             this.button_Apply = new Button();
@@ -218,9 +218,9 @@ namespace EnergyTest
             // 主框架
             //
             this.ClientSize = new Size(1280, 800);
-            this.Controls.AddRange(new Control[] { this.toolStripContainer_Maiin, this.statusStrip2, this.statusStrip1 });
-            this.toolStripContainer_Maiin.Dock = DockStyle.Fill;
-            this.toolStripContainer_Maiin.ContentPanel.Controls.Add(this.splitContainer_Main);
+            this.Controls.AddRange(new Control[] { this.toolStripContainer_Main, this.statusStrip2, this.statusStrip1 });
+            this.toolStripContainer_Main.Dock = DockStyle.Fill;
+            this.toolStripContainer_Main.ContentPanel.Controls.Add(this.splitContainer_Main);
             this.splitContainer_Main.Dock = DockStyle.Fill;
             this.splitContainer_Main.Orientation = Orientation.Horizontal;
             this.splitContainer_Main.Size = new Size(1280, 740);
@@ -456,16 +456,16 @@ namespace EnergyTest
             //
             // 模板页
             //
-            this.tabPage3.Controls.AddRange(new Control[] { this.dataBaseEx_Mod, this.dataGridView_Modle, this.dataGridView_Correction, this.dataGridView_Limit, this.button_Apply, this.dataGridView_EnergyData, this.button_Listen, this.button_Clear, this.button_Tep });
+            this.tabPage3.Controls.AddRange(new Control[] { this.dataBaseEx_Mod, this.dataGridView_Model, this.dataGridView_Correction, this.dataGridView_Limit, this.button_Apply, this.dataGridView_EnergyData, this.button_Listen, this.button_Clear, this.button_Tep });
             this.dataBaseEx_Mod.Bounds = new Rectangle(5, 5, 620, 340);
             this.dataBaseEx_Mod.DataGridRowStateChangedEvent += new DataGridViewRowStateChangedEventHandler(this.dataBaseEx_Mod_DataGridRowStateChangedEvent);
             this.dataBaseEx_Mod.RefreshDataButtonClickedEvent += new EventHandler(this.dataBaseEx_Mod_RefreshDataButtonClickedEvent);
-            this.dataGridView_Modle.Bounds = new Rectangle(635, 5, 625, 200);
-            this.dataGridView_Modle.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
-            this.dataGridView_Modle.DataSource = this.bindingSource_Model;
-            this.dataGridView_Modle.RowStateChanged += new DataGridViewRowStateChangedEventHandler(this.dataGridView_Modle_RowStateChanged);
+            this.dataGridView_Model.Bounds = new Rectangle(635, 5, 625, 200);
+            this.dataGridView_Model.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            this.dataGridView_Model.DataSource = this.bindingSource_Model;
+            this.dataGridView_Model.RowStateChanged += new DataGridViewRowStateChangedEventHandler(this.dataGridView_Model_RowStateChanged);
             // Mono's grid raises no RowStateChanged when a row gets selected: the selection raises it.
-            this.dataGridView_Modle.SelectionChanged += delegate { if (this.dataGridView_Modle.CurrentRow != null) this.dataGridView_Modle_RowStateChanged(this.dataGridView_Modle, new DataGridViewRowStateChangedEventArgs(this.dataGridView_Modle.CurrentRow, DataGridViewElementStates.Selected)); };
+            this.dataGridView_Model.SelectionChanged += delegate { if (this.dataGridView_Model.CurrentRow != null) this.dataGridView_Model_RowStateChanged(this.dataGridView_Model, new DataGridViewRowStateChangedEventArgs(this.dataGridView_Model.CurrentRow, DataGridViewElementStates.Selected)); };
             this.dataGridView_Correction.Bounds = new Rectangle(635, 212, 625, 130);
             this.dataGridView_Correction.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.dataGridView_Correction.DataSource = this.bindingSource_Correction;
@@ -729,11 +729,11 @@ namespace EnergyTest
             this.Text = "焊接能量监测";
             this.Load += new EventHandler(this.Form1_Load);
             this.FormClosing += new FormClosingEventHandler(this.Form1_FormClosing);
-            this.seriseData = new PriteRa.DataStatistic.DataSeries(this.chart1.Series[3]);
+            this.seriesData = new PriteRa.DataStatistic.DataSeries(this.chart1.Series[3]);
         }
         #endregion
 
-        private DataGridView dataGridView_Modle;
+        private DataGridView dataGridView_Model;
         private DataGridView dataGridView_Correction;
         private DataGridView dataGridView_Limit;
         private DataGridView dataGridView_EnergyData;
@@ -756,11 +756,11 @@ namespace EnergyTest
         Dictionary<string, List<string>> dicRead = new Dictionary<string, List<string>>();
         bool isEnd;
         bool isErr;
-        int Yield;
+        int NgCount;
         int Capacity;
-        private PriteRa.DataStatistic.DataSeries seriseData;
+        private PriteRa.DataStatistic.DataSeries seriesData;
 
-        class VerInfomationInfo
+        class VerInformationInfo
         {
             public Form1 form;
             public string Version;

@@ -1,5 +1,5 @@
 /*
- * Runs the device side and the result side of the monitor form. Analysize_Commessage decodes each
+ * Runs the device side and the result side of the monitor form. AnalyzeComMessage decodes each
  * reply frame in m_RecvCmd on the UI thread. Status and setting replies only update controls.
  * Header replies for training, sampling and waveform data send a request back and raise a
  * receiving flag, so the next unmatched frame is read from m_RecvData as energy values. Sample
@@ -39,7 +39,7 @@ namespace EnergyTest
         /// serial receive thread. An exception thrown in the delegate comes back through Invoke and
         /// is logged with str in red.
         /// </summary>
-        public void Analysize_Commessage()
+        public void AnalyzeComMessage()
         {
             //支持跨线程调用显示
             try
@@ -259,27 +259,27 @@ namespace EnergyTest
                         if (m_RecvCmd[0] == 0x55 & m_RecvCmd[1] == 0x0a)
                         {
                             // Production reply. Capacity is the big-endian 32-bit total from bytes
-                            // 6 to 9. Yield, the big-endian 16-bit count in bytes 4 and 5, is
+                            // 6 to 9. NgCount, the big-endian 16-bit count in bytes 4 and 5, is
                             // subtracted from it to get the pass rate.
-                            Yield = m_RecvCmd[4] * 256 + m_RecvCmd[5];
+                            NgCount = m_RecvCmd[4] * 256 + m_RecvCmd[5];
                             Capacity = (m_RecvCmd[6] << 24) + (m_RecvCmd[7] << 16) + (m_RecvCmd[8] << 8) + m_RecvCmd[9];
                             this.textBox_ProductionCnt.Text = Capacity.ToString();
 
 
                             // The pass rate stays 0 when Capacity is 0, which avoids a division by
-                            // zero. Capacity 200 and Yield 5 give (200-5)/200 = 0.975, shown as
+                            // zero. Capacity 200 and NgCount 5 give (200-5)/200 = 0.975, shown as
                             // 97.5.
                             double yd = 0;
                             if (Capacity > 0)
-                                yd = (Capacity * 1.0 - Yield) / Capacity;
+                                yd = (Capacity * 1.0 - NgCount) / Capacity;
                             this.textBox_Yield.Text = Math.Round(yd * 100, 2).ToString();
                         }
                         else
                             if (m_RecvCmd[0] == 0x55 & m_RecvCmd[1] == 0x0d)
                             {
                                 // Version reply. Byte 3 is shown through
-                                // VerInfomationInfo.ShowVersion on the UI thread.
-                                VerInfomationInfo laser = new VerInfomationInfo()
+                                // VerInformationInfo.ShowVersion on the UI thread.
+                                VerInformationInfo laser = new VerInformationInfo()
                                {
                                    form = this,
                                    Version = m_RecvCmd[3].ToString()
@@ -355,20 +355,20 @@ namespace EnergyTest
 
                                 for (int i = 0; i < score.Count(); i++)
                                 {
-                                    string _t = "";
+                                    string strEnergy = "";
                                     // The template energy for point i+1 is read from INI section
                                     // "模板N", key "焊点能量[i+1]", which the training branch writes.
                                     // Points without a template value are skipped completely: no
                                     // column, no grid value and no alarm check.
-                                    MyConfig.GetValue("模板" + data.ModelID.ToString(), "焊点能量[" + (i + 1).ToString() + "]", out _t);
-                                    if (_t == "") continue;
+                                    MyConfig.GetValue("模板" + data.ModelID.ToString(), "焊点能量[" + (i + 1).ToString() + "]", out strEnergy);
+                                    if (strEnergy == "") continue;
 
                                     // The tool-label tolerances are percentages. 10 becomes 0.1,
                                     // so a template of 100 gives a pass band from 90 to 110 when
                                     // both labels read 10.
                                     double high = Convert.ToDouble(toolLabel_High.Text) / 100;
                                     double low = Convert.ToDouble(toolLabel_Low.Text) / 100;
-                                    double _Energy = Convert.ToDouble(_t);   //模版能量
+                                    double _Energy = Convert.ToDouble(strEnergy);   //模版能量
 
                                     // Pulls the reading toward the template by factor K before it
                                     // is judged. With template 100, reading 110 and K = 0.5, the
@@ -588,11 +588,11 @@ namespace EnergyTest
                         {
                             label_Capacity.Text = Capacity.ToString();
                             // Zero capacity shows 100 percent instead of dividing by zero.
-                            // Capacity 200 and Yield 5 show 97.5%.
+                            // Capacity 200 and NgCount 5 show 97.5%.
                             if (Capacity == 0) label_Yield.Text = "100%";
                             else
                             {
-                                double yd = ((Capacity * 1.0 - Yield) / Capacity) * 100;
+                                double yd = ((Capacity * 1.0 - NgCount) / Capacity) * 100;
                                 label_Yield.Text = Math.Round(yd, 1).ToString() + "%";
                             }
                         });
@@ -641,7 +641,7 @@ namespace EnergyTest
                     #region MyRegion
                     _actUpdateChart = delegate
                     {
-                        this.seriseData.Values.Clear();
+                        this.seriesData.Values.Clear();
                         // Energy-range view: template energies as the band, readings as points.
                         if (index == 0) { listTag.Clear(); listV.Clear(); dMin = 100 - o_low; dMax = 100 + o_high; }
                         listTag.Add(v); listV.Add(YValues[index]);
@@ -652,15 +652,15 @@ namespace EnergyTest
                         // sample branch.
                         if ((power >= -o_low) && (power <= o_high))
                         {
-                            this.seriseData.Color = Color.Transparent;
-                            this.seriseData.Add(power);
-                            this.seriseData.Color = Color.LimeGreen;
+                            this.seriesData.Color = Color.Transparent;
+                            this.seriesData.Add(power);
+                            this.seriesData.Color = Color.LimeGreen;
                         }
                         else
                         {
-                            this.seriseData.Color = Color.LimeGreen;
-                            this.seriseData.Add(power);
-                            this.seriseData.Color = Color.Transparent;
+                            this.seriesData.Color = Color.LimeGreen;
+                            this.seriesData.Add(power);
+                            this.seriesData.Color = Color.Transparent;
                         }
                         // The chart is redrawn per point only while no live data is waiting in
                         // chartData.

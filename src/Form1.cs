@@ -434,7 +434,7 @@ namespace EnergyTest
             }
         }
 
-        private void dataGridView_Modle_RowStateChanged(object sender, DataGridViewRowStateChangedEventArgs e)
+        private void dataGridView_Model_RowStateChanged(object sender, DataGridViewRowStateChangedEventArgs e)
         {
             // The count checks keep a grid row without a matching template table, such as the
             // new-row line, from indexing past the collections.
@@ -585,76 +585,76 @@ namespace EnergyTest
             // text.
             for (int iNo = 1; iNo <= 16; iNo++)
             {
-                List<string> calue = new List<string>();
-                string strCalue = "";
-                MyConfig.GetValue("模板" + iNo.ToString(), "出光点数", out strCalue);
-                string strCalue2 = "";
-                MyConfig.GetValue("补偿系数", "K值", out strCalue2);
-                textBox_k.Text = strCalue2;
+                List<string> values = new List<string>();
+                string strCount = "";
+                MyConfig.GetValue("模板" + iNo.ToString(), "出光点数", out strCount);
+                string strK = "";
+                MyConfig.GetValue("补偿系数", "K值", out strK);
+                textBox_k.Text = strK;
                 K = Convert.ToDouble(textBox_k.Text);
-                calue.Add(strCalue);
+                values.Add(strCount);
                 for (int i = 1; i <= 64; i++)
                 {
-                    string strCalue1 = "";
-                    MyConfig.GetValue("模板" + iNo.ToString(), "焊点能量[" + i.ToString() + "]", out strCalue1);
-                    calue.Add(strCalue1);
+                    string strEnergy = "";
+                    MyConfig.GetValue("模板" + iNo.ToString(), "焊点能量[" + i.ToString() + "]", out strEnergy);
+                    values.Add(strEnergy);
 
                 }
 
                 // Dictionary.Add throws on a repeated key, so this loop can run only once per form
                 // instance.
-                dicRead.Add(iNo.ToString(), calue);
+                dicRead.Add(iNo.ToString(), values);
                 // This static reference is set to this form; setting it again on each pass has the
                 // same effect as setting it once.
                 EnergyParamCollection.WinForm.form = this;
             }
-            string strPowerCalue = "";
+            string strPower = "";
             // Ten power-node readings fill the boxes labelled 10 to 100, reusing one string
             // variable for each read.
-            MyConfig.GetValue("功率节点", "节点功率读数[1]", out strPowerCalue);
-            textBox_10P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[2]", out strPowerCalue);
-            textBox_20P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[3]", out strPowerCalue);
-            textBox_30P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[4]", out strPowerCalue);
-            textBox_40P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[5]", out strPowerCalue);
-            textBox_50P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[6]", out strPowerCalue);
-            textBox_60P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[7]", out strPowerCalue);
-            textBox_70P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[8]", out strPowerCalue);
-            textBox_80P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[9]", out strPowerCalue);
-            textBox_90P.Text = strPowerCalue;
-            MyConfig.GetValue("功率节点", "节点功率读数[10]", out strPowerCalue);
-            textBox_100P.Text = strPowerCalue;
+            MyConfig.GetValue("功率节点", "节点功率读数[1]", out strPower);
+            textBox_10P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[2]", out strPower);
+            textBox_20P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[3]", out strPower);
+            textBox_30P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[4]", out strPower);
+            textBox_40P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[5]", out strPower);
+            textBox_50P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[6]", out strPower);
+            textBox_60P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[7]", out strPower);
+            textBox_70P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[8]", out strPower);
+            textBox_80P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[9]", out strPower);
+            textBox_90P.Text = strPower;
+            MyConfig.GetValue("功率节点", "节点功率读数[10]", out strPower);
+            textBox_100P.Text = strPower;
 
-            string strCoefCalue = "";
+            string strCoef = "";
             // The ten correction coefficients follow the same pattern, with 系数[1] to 系数[10] going
             // into 10C to 100C.
-            MyConfig.GetValue("校正系数", "系数[1]", out strCoefCalue);
-            textBox_10C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[2]", out strCoefCalue);
-            textBox_20C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[3]", out strCoefCalue);
-            textBox_30C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[4]", out strCoefCalue);
-            textBox_40C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[5]", out strCoefCalue);
-            textBox_50C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[6]", out strCoefCalue);
-            textBox_60C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[7]", out strCoefCalue);
-            textBox_70C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[8]", out strCoefCalue);
-            textBox_80C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[9]", out strCoefCalue);
-            textBox_90C.Text = strCoefCalue;
-            MyConfig.GetValue("校正系数", "系数[10]", out strCoefCalue);
-            textBox_100C.Text = strCoefCalue;
+            MyConfig.GetValue("校正系数", "系数[1]", out strCoef);
+            textBox_10C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[2]", out strCoef);
+            textBox_20C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[3]", out strCoef);
+            textBox_30C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[4]", out strCoef);
+            textBox_40C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[5]", out strCoef);
+            textBox_50C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[6]", out strCoef);
+            textBox_60C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[7]", out strCoef);
+            textBox_70C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[8]", out strCoef);
+            textBox_80C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[9]", out strCoef);
+            textBox_90C.Text = strCoef;
+            MyConfig.GetValue("校正系数", "系数[10]", out strCoef);
+            textBox_100C.Text = strCoef;
 
 
             // All three database components share Energy.mdb beside the executable and differ only
@@ -748,7 +748,7 @@ namespace EnergyTest
         private SerialPort serialPort_COM;
         private BackgroundWorker backgroundWorker_Data;
         private SplitContainer splitContainer_Main;
-        private ToolStripContainer toolStripContainer_Maiin;
+        private ToolStripContainer toolStripContainer_Main;
         private ToolStripMenuItem 复制ToolStripMenuItem;
         private ToolStripMenuItem 计算最大值并复制ToolStripMenuItem;
         private ToolStripMenuItem 计算最小值并复制ToolStripMenuItem;

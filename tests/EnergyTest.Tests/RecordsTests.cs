@@ -223,9 +223,9 @@ namespace EnergyTest.Tests
         // the first template row selected, as its grid reports it
         static void Select(FormHost h)
         {
-            DataGridView g = h.Get<DataGridView>("dataGridView_Modle");
+            DataGridView g = h.Get<DataGridView>("dataGridView_Model");
             h.Ui(() => Show(h, g));
-            h.Call("dataGridView_Modle_RowStateChanged", g, new DataGridViewRowStateChangedEventArgs(h.Ui(() => g.Rows[0]), DataGridViewElementStates.Selected));
+            h.Call("dataGridView_Model_RowStateChanged", g, new DataGridViewRowStateChangedEventArgs(h.Ui(() => g.Rows[0]), DataGridViewElementStates.Selected));
         }
 
         // a template's energies in Config.ini, as training writes them
