@@ -152,7 +152,7 @@ namespace EnergyTest
             // The Error insert is queued before the Data insert, and both go through
             // dataBaseEx_Data.
             string _cmdStr_Data_sql = string.Format("insert into Data({0}) values({1})", cmdText, _cmdStr_Data);
-            if (isErr == true)
+            if (isErr)
             {
                 string _cmdStr_Error_Data_sql = string.Format("insert into Error({0}) values({1})", cmdText_Error_Data, _cmdStr_Error_Data);
                 dataBaseEx_Data.AddSql(_cmdStr_Error_Data_sql);

@@ -30,7 +30,7 @@ namespace EnergyTest
 {
     public partial class Form1 : Form
     {
-        //搜索按钮
+        //采样间隔设定
         private void button4_Click(object sender, EventArgs e)
         {
             // Sends command 0x03 carrying the sample interval as a 4-byte big-endian integer. Any
@@ -141,7 +141,7 @@ namespace EnergyTest
             toolLabel_Time.Text = DateTime.Now.ToString();
         }
 
-        //清空按钮
+        //查询版本
         private void button10_Click(object sender, EventArgs e)
         {
             try
@@ -194,17 +194,17 @@ namespace EnergyTest
         }
 
         /// <summary>
-        /// Rejects every key by default, then lets through codes 48 to 57 (the digits 0 to 9),
-        /// backspace (8), and a dot that keeps the text a valid float.
+        /// Rejects every key by default, then lets through the digits 0 to 9, backspace, and a dot
+        /// that keeps the text a valid float.
         /// </summary>
         private void textBox_High_KeyPress(object sender, KeyPressEventArgs e)
         {
             e.Handled = true;
-            if ((e.KeyChar >= System.Convert.ToChar(48) && e.KeyChar <= System.Convert.ToChar(57)) || e.KeyChar == System.Convert.ToChar(8))
+            if ((e.KeyChar >= '0' && e.KeyChar <= '9') || e.KeyChar == '\b')
             {
                 e.Handled = false;
             }
-            if (e.KeyChar == System.Convert.ToChar("."))
+            if (e.KeyChar == '.')
             {
                 // The dot check looks at the current text plus the dot, not the caret position:
                 // "12" + "." parses and is allowed, while "1.5" + "." fails to parse and is
@@ -229,11 +229,11 @@ namespace EnergyTest
         private void textBox_Low_KeyPress(object sender, KeyPressEventArgs e)
         {
             e.Handled = true;
-            if ((e.KeyChar >= System.Convert.ToChar(48) && e.KeyChar <= System.Convert.ToChar(57)) || e.KeyChar == System.Convert.ToChar(8))
+            if ((e.KeyChar >= '0' && e.KeyChar <= '9') || e.KeyChar == '\b')
             {
                 e.Handled = false;
             }
-            if (e.KeyChar == System.Convert.ToChar("."))
+            if (e.KeyChar == '.')
             {
                 if (textBox_Low.Text.Length <= 0)
                     e.Handled = true; //小数点不能放在第一个
@@ -511,7 +511,6 @@ namespace EnergyTest
                                                        () =>
                                                        {
                                                            chart1.Series[2].Points.Clear();
-                                                           int i;
 
                                                            // The X step is the scope length over 6, rounded to
                                                            // three decimals: with m_iScopeLen 600, kt is 100
@@ -521,14 +520,9 @@ namespace EnergyTest
                                                            // The plot never reads past m_ScopeData, even when
                                                            // m_iScopeLen is larger than the buffer.
                                                            int scopeLen = Math.Min(m_iScopeLen, m_ScopeData.Length);
-                                                           for (i = 0; i < scopeLen; i++)
+                                                           for (int i = 0; i < scopeLen; i++)
                                                            {
-                                                               int yint = m_ScopeData[i];
-                                                               double y_data = yint;
-                                                               double x_data = i * kt;
-
-                                                               chart1.Series[2].Points.AddXY(x_data, y_data);
-
+                                                               chart1.Series[2].Points.AddXY(i * kt, m_ScopeData[i]);
                                                            }
                                                        }));
         }

@@ -151,9 +151,7 @@ namespace EnergyTest
                             // 00 03 E8 gives 1000, which TimeSpan shows as "00:00:01".
                             int Ct = (m_RecvCmd[6] << 24) + (m_RecvCmd[7] << 16) + (m_RecvCmd[8] << 8) + m_RecvCmd[9];
                             TimeSpan ts = new TimeSpan(0, 0, 0, 0, Ct);
-                            string T = ts.ToString();
-
-                            textBox_CT.Text = T;
+                            textBox_CT.Text = ts.ToString();
                             try
                             {
                                 // Sends 0x55 0x10 back to request the data. m_bRecvingTrain is
@@ -161,7 +159,7 @@ namespace EnergyTest
                                 // taken as training energies.
                                 InitMessageArray();
                                 m_TxHexMessage[0] = 0X55;
-                                m_TxHexMessage[1] = (Byte)0X10;
+                                m_TxHexMessage[1] = 0X10;
                                 if (!SendHexData()) MessageBox.Show("发送失败", "错误");
                                 else m_bRecvingTrain = true;
                             }
@@ -184,15 +182,14 @@ namespace EnergyTest
                             int Ct = (m_RecvCmd[6] << 24) + (m_RecvCmd[7] << 16) + (m_RecvCmd[8] << 8) + m_RecvCmd[9];
 
                             TimeSpan ts = new TimeSpan(0, 0, 0, 0, Ct);
-                            string T = ts.ToString();
-                            textBox_CT.Text = T;
+                            textBox_CT.Text = ts.ToString();
                             if (!_bFlag)
                             {
                                 try
                                 {
                                     InitMessageArray();
                                     m_TxHexMessage[0] = 0X55;
-                                    m_TxHexMessage[1] = (Byte)0X11;
+                                    m_TxHexMessage[1] = 0X11;
                                     // On a failed send, return leaves the delegate at once and
                                     // m_bRecvingSample stays false, so no payload is expected.
                                     if (!SendHexData()) { MessageBox.Show("发送失败", "错误"); return; }
@@ -215,12 +212,12 @@ namespace EnergyTest
                         pictureBox_OKNG.BackgroundImage = pictureBox_OKNG.InitialImage;
                         // Reads the amplitude and sends the request only when byte 2 is at least
                         // 1.
-                        if (!(m_RecvCmd[2] < 1))
+                        if (m_RecvCmd[2] >= 1)
                         {
                             //波形幅度
                             double pp =
                             ((m_RecvCmd[6] << 24) + (m_RecvCmd[7] << 16) + (m_RecvCmd[8] << 8) + m_RecvCmd[9])
-                                / (Convert.ToDouble(this.textBox_PollingInterval.Text.ToString()));
+                                / (Convert.ToDouble(this.textBox_PollingInterval.Text));
                             // The 32-bit value in bytes 6 to 9 is divided by the number in
                             // textBox_PollingInterval and shown with three decimals. A value of
                             // 12345 with an interval of 100 shows as 123.450. Text that is not a
@@ -232,15 +229,14 @@ namespace EnergyTest
                             // The product is done in int before the division.
                             int Ct = m_iScopeLen * iSampleCycle * 8 / 100;
                             TimeSpan ts = new TimeSpan(0, 0, 0, 0, Ct);
-                            string T = ts.ToString();
-                            textBox_CT.Text = T;
+                            textBox_CT.Text = ts.ToString();
                             if (!_bFlag)
                             {
                                 try
                                 {
                                     InitMessageArray();
                                     m_TxHexMessage[0] = 0X55;
-                                    m_TxHexMessage[1] = (Byte)0X12;
+                                    m_TxHexMessage[1] = 0X12;
                                     if (!SendHexData()) MessageBox.Show("发送失败", "错误");
                                     else
                                     {
@@ -311,9 +307,8 @@ namespace EnergyTest
                                 EnergyData data = new EnergyData();
                                 List<double> lstEnergy = new List<double>();
 
-                                int count = 0;
                                 data.ModelID = iCurFileNo;
-                                count = iWeldPointCnt;
+                                int count = iWeldPointCnt;
 
                                 // A negative template number drops the payload, and
                                 // m_bRecvingSample stays set.
@@ -322,7 +317,7 @@ namespace EnergyTest
                                 for (int i = 0; i < count * 4; i += 4)
                                 {
                                     int vEnergy = (m_RecvData[i] << 24) + (m_RecvData[i + 1] << 16) + (m_RecvData[i + 2] << 8) + m_RecvData[i + 3];
-                                    lstEnergy.Add(Math.Round(vEnergy / Convert.ToDouble(this.textBox_PollingInterval.Text.ToString()), 3));
+                                    lstEnergy.Add(Math.Round(vEnergy / Convert.ToDouble(this.textBox_PollingInterval.Text), 3));
                                 }
                                 data.SetTestValue(lstEnergy.ToArray());
                                 // Queues the reading for backgroundWorker_Data_DoWork, then polls
@@ -426,10 +421,8 @@ namespace EnergyTest
                                 EnergyData data = new EnergyData();
                                 List<double> lstEnergy = new List<double>();
 
-                                int modelID = 0;
-                                int count = 0;
-                                modelID = iCurFileNo;
-                                count = iWeldPointCnt;
+                                int modelID = iCurFileNo;
+                                int count = iWeldPointCnt;
 
                                 if (modelID < 0) return;
 
@@ -450,7 +443,7 @@ namespace EnergyTest
                                 for (int i = 0; i < count; i++)
                                 {
                                     int vEnergy = (m_RecvData[i * 4] << 24) + (m_RecvData[i * 4 + 1] << 16) + (m_RecvData[i * 4 + 2] << 8) + m_RecvData[i * 4 + 3];
-                                    energy[i] = Math.Round(vEnergy / Convert.ToDouble(this.textBox_PollingInterval.Text.ToString()), 3);
+                                    energy[i] = Math.Round(vEnergy / Convert.ToDouble(this.textBox_PollingInterval.Text), 3);
                                 }
                                 for (int i = 0; i < energy.Count(); i++)
                                 {
@@ -612,10 +605,7 @@ namespace EnergyTest
             double v;
             try
             {
-                Action _actUpdateCaption = null;
-                Action _actUpdateChart = null;
-
-                _actUpdateCaption = delegate
+                Action _actUpdateCaption = delegate
                 {
                     this.chart1.Titles[0].Text = "模版" + modelID.ToString();
 
@@ -639,7 +629,7 @@ namespace EnergyTest
                     var power = (YValues[index] - v) / v * 100;
 
                     #region MyRegion
-                    _actUpdateChart = delegate
+                    Action _actUpdateChart = delegate
                     {
                         this.seriesData.Values.Clear();
                         // Energy-range view: template energies as the band, readings as points.
@@ -768,7 +758,7 @@ namespace EnergyTest
         {
             string ModelID = (string)sender;
             string sqlmodel = string.Format("select * from Model where [模板号]={0}", ModelID);
-            DataTable dtb = new DataTable();
+            DataTable dtb;
             dataBaseEx_Mod.Database.ReadData(dataBaseEx_Mod.DatabasePath, sqlmodel, out dtb);
             // When no row is found, nothing is written. Otherwise column 1 is the point count and
             // columns 2 onward become 焊点能量[1], [2] and so on, following the table's column order.
@@ -839,7 +829,7 @@ namespace EnergyTest
                 // Column 0 of m_models is the template number and column 1 the point count.
                 // Limits.Models[i] must belong to the same row.
                 int modelID = Convert.ToInt32(m_models.Rows[i][0]);
-                int weldingPoint = Convert.ToInt32(m_models.Rows[i][1]); ;
+                int weldingPoint = Convert.ToInt32(m_models.Rows[i][1]);
 
                 for (int n = 0; n < weldingPoint; n++)
                 {

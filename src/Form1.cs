@@ -103,7 +103,7 @@ namespace EnergyTest
         /// One row per template; button_Apply_Click uses column 0 as the template number and pairs
         /// row i with Corrections.Models[i] and Limits.Models[i].
         /// </summary>
-        System.Data.DataTable m_models = new System.Data.DataTable();
+        DataTable m_models = new DataTable();
          
         bool bR = false;
 
@@ -513,13 +513,11 @@ namespace EnergyTest
         //控件圆角设置
         public static void SetWindowRegion(Control bt, int nRadius = 3)
         {
-            System.Drawing.Drawing2D.GraphicsPath FormPath = new System.Drawing.Drawing2D.GraphicsPath();
-
             // The rectangle starts one pixel outside and is one pixel larger, so the clipped
             // region reaches the control's edge pixels.
             Rectangle rect = new Rectangle(-1, -1, bt.Width + 1, bt.Height+1);
 
-            FormPath = GetRoundedRectPath(rect, nRadius);
+            System.Drawing.Drawing2D.GraphicsPath FormPath = GetRoundedRectPath(rect, nRadius);
 
             // Setting Region clips drawing and mouse hits of the control to the rounded outline.
             bt.Region = new Region(FormPath);
