@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EnergyTest.Tests
 {
-    /// <summary>Chart jobs: zoom reset and panel toggle (38), the deviation chart (36), chart2's reference line (20).</summary>
+    /// <summary>The chart: zoom reset and panel toggle, the deviation chart, chart2's reference line.</summary>
     public class ChartTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EnergyTest.Tests
 {
-    /// <summary>The designer part (issue 3): owner-drawn tabs, the clock, the status text, every control in reach.</summary>
+    /// <summary>The designer part: owner-drawn tabs, the clock, the status text, every control in reach.</summary>
     public class DesignerTests
     {
         [Fact]

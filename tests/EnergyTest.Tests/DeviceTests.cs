@@ -10,7 +10,7 @@ using _DatabaseEx;
 
 namespace EnergyTest.Tests
 {
-    /// <summary>Device-link jobs 3–18, 20, 36, 37 through Form1; FakeDevice (d) plays the device.</summary>
+    /// <summary>The device link through Form1; FakeDevice (d) plays the device.</summary>
     public class DeviceTests
     {
         [Fact]

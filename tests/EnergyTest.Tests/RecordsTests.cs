@@ -10,7 +10,7 @@ using Xunit;
 
 namespace EnergyTest.Tests
 {
-    /// <summary>Records, templates, corrections and limits (jobs 24–35) through Form1's handlers.</summary>
+    /// <summary>Records, templates, corrections and limits through Form1's handlers.</summary>
     public class RecordsTests
     {
         static readonly string Mdb = Path.Combine(FormHost.Folder, "Energy.mdb");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EnergyTest.Tests
 {
-    /// <summary>Start, settings and calibration jobs (1, 19, 21, 22, 23) with nothing listening on the port.</summary>
+    /// <summary>Start, settings and calibration with nothing listening on the port.</summary>
     public class StartTests
     {
         [Fact]
